@@ -86,7 +86,8 @@ static class ImloServer
 
     // ---------- check ----------
     static IEnumerable<Match> Tokens(string t) => Regex.Matches(t, @"\p{L}(?:\p{L}|['‘’](?=\p{L})|(?<=[oOgG])['‘’])*").Cast<Match>();
-    static bool Known(string latin) => Dic.Contains(Conv(latin, LC, 0).ToLowerInvariant());
+    static string Cyr(string w) => (Script(w) == "cyrillic" ? w : Conv(Latin(w), LC, 0)).ToLowerInvariant();
+    static bool Known(string w) => Dic.Contains(Cyr(w));
     const string Abc = "абвгдеёжзийклмнопрстуфхцчшъьэюяўқғҳ";
 
     static IEnumerable<string> Edits(string w)   // one edit away, those that keep the length first
@@ -102,9 +103,9 @@ static class ImloServer
         var issues = new List<object>();
         foreach (var w in Tokens(text))
         {
-            string sc = Script(w.Value), lat = Latin(w.Value);
-            if (w.Length < 2 || Known(lat)) continue;
-            var reps = Edits(Conv(lat, LC, 0).ToLowerInvariant()).Where(Dic.Contains).Distinct().Take(8).Select(r => To(Conv(r, LC, 1), sc))
+            string sc = Script(w.Value);
+            if (w.Length < 2 || Known(w.Value)) continue;
+            var reps = Edits(Cyr(w.Value)).Where(Dic.Contains).Distinct().Take(8).Select(r => To(Conv(r, LC, 1), sc))
                 .Select(r => char.IsUpper(w.Value[0]) ? char.ToUpperInvariant(r[0]) + r.Substring(1) : r).ToList();
             issues.Add(new { start = w.Index, text = w.Value, replacements = reps, sure = reps.Count == 1, cat = "spelling", message = "Lugʻatda yoʻq soʻz",
                 hint = reps.Count > 0 ? "Toʻgʻri yozilishi: " + string.Join(", ", reps) : "Oʻxshash soʻz topilmadi." });
