@@ -82,6 +82,8 @@ static class ImloServer
         return Conv(sb.ToString(), LN, 1);
     }
 
+    static string Low(string s) => Latin(s).ToLowerInvariant();
+
     static string To(string latin, string script) => script == "cyrillic" ? Conv(latin, LC, 0) : script == "new" ? Conv(latin, LN, 0) : latin;
 
     // ---------- check ----------
@@ -116,7 +118,7 @@ static class ImloServer
     // ---------- thesaurus ----------
     static string Thesaurus(string w)
     {
-        string key = Latin(w.Trim()).ToLowerInvariant();
+        string key = Low(w.Trim());
         var f = File.ReadLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "thesaurus.tsv")).Select(l => l.Split('\t')).FirstOrDefault(x => x[0] == key);
         if (f == null) return "";
         return string.Concat(f.Skip(1).SelectMany((list, k) => list.Split(',').Where(x => x.Length > 0).Select(x => (k == 0 ? "syn\t" : "ant\t") + To(x, Script(w)) + "\n")));
@@ -145,7 +147,7 @@ static class ImloServer
 
     static Dictionary<string, object> Word(string w)
     {
-        string sc = Script(w), lat = Latin(w).ToLowerInvariant();
+        string sc = Script(w), lat = Low(w);
         var p = Parse(lat);
         bool known = p != null;
         p = p ?? new List<string[]> { new[] { lat } };
@@ -173,15 +175,15 @@ static class ImloServer
             for (int ci = 0; ci < clauses.Count; ci++)
             {
                 var toks = Tokens(clauses[ci]).Select(t => t.Value).ToList();
-                var cases = toks.Select(t => (Parse(Latin(t).ToLowerInvariant()) ?? new List<string[]>()).LastOrDefault(x => x.Length > 3)).ToList();
-                string first = Latin(toks[0]).ToLowerInvariant(), marker = Conj.ContainsKey(first) ? toks[0] : "", meaning = marker.Length > 0 ? Conj[first] : "";
+                var cases = toks.Select(t => (Parse(Low(t)) ?? new List<string[]>()).LastOrDefault(x => x.Length > 3)).ToList();
+                string first = Low(toks[0]), marker = Conj.ContainsKey(first) ? toks[0] : "", meaning = marker.Length > 0 ? Conj[first] : "";
                 if (ci > 0) links.Add(new { from = ci, to = ci + 1, type = marker.Length > 0 ? "bogʻlovchili" : "bogʻlovchisiz", marker, meaning });
                 cls.Add(new { index = ci + 1, text = clauses[ci], role = meaning == "sabab" || meaning == "shart" ? "ergash gap" : "bosh gap" });
                 int kesim = words.Count + toks.Count - 1;
                 bool ega = false;
                 for (int i = 0; i < toks.Count; i++)
                 {
-                    string lat = Latin(toks[i]).ToLowerInvariant();
+                    string lat = Low(toks[i]);
                     string role = "", deprel = ""; int head = kesim;
                     if (words.Count == kesim) { role = "Kesim"; deprel = "kesim"; head = -1; }
                     else if (Conj.ContainsKey(lat)) head = -1;
