@@ -109,6 +109,9 @@ namespace WordHost
             return m.Invoke(addin, args);
         }
 
+        public static IEnumerable<XElement> Ribbon(object addin) =>   // the <button>s of the add-in's ribbon XML
+            XDocument.Parse((string)Call(addin, "GetCustomUI", "Microsoft.Word.Document")).Descendants().Where(e => e.Name.LocalName == "button");
+
         [STAThread]
         static void Main(string[] args)
         {
@@ -119,7 +122,7 @@ namespace WordHost
             var form = new Form { Text = "Word — " + (args.Length > 0 ? Path.GetFileName(args[0]) : "hujjatsiz"), Width = 900, Height = 600 };
             var box = new TextBox { Multiline = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, HideSelection = false, Text = app.ActiveDocument?.Text ?? "", ReadOnly = app.ActiveDocument == null };
             var ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
-            foreach (var b in XDocument.Parse((string)Call(addin, "GetCustomUI", "Microsoft.Word.Document")).Descendants().Where(e => e.Name.LocalName == "button"))
+            foreach (var b in Ribbon(addin))
             {
                 string action = (string)b.Attribute("onAction");
                 var button = new Button { Text = (string)b.Attribute("label"), AutoSize = true };

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using ImloWordAddin;
 using Microsoft.Win32;
 using WordHost;
@@ -24,10 +23,16 @@ public class AddinTests : IClassFixture<Engine>
         var doc = new Document(text);
         doc.Selection = new Selection(doc, start, end);
         app.Documents.Add(doc);
-        addin = new Connect();
+        addin = Connected(app);
+        return doc;
+    }
+
+    public static Connect Connected(Word app)
+    {
+        var addin = new Connect();
         Array custom = new object[0];
         ((IDTExtensibility2)addin).OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-        return doc;
+        return addin;
     }
 
     [Fact]
@@ -39,8 +44,7 @@ public class AddinTests : IClassFixture<Engine>
         app.Documents.Add(new Document("Salom dunyo"));
         object addin = WordHost.Program.Load(app);
         Assert.IsType<Connect>(addin);
-        var actions = XDocument.Parse((string)WordHost.Program.Call(addin, "GetCustomUI", "Microsoft.Word.Document")).Descendants()
-            .Where(e => e.Name.LocalName == "button").Select(e => (string)e.Attribute("onAction")).ToList();
+        var actions = WordHost.Program.Ribbon(addin).Select(e => (string)e.Attribute("onAction")).ToList();
         Assert.Equal(new[] { "Rb_Tuzatish", "Rb_Sinonim", "Rb_Tahlil", "Rb_Gap", "Rb_Kirill", "Rb_Lotin", "Rb_Yangi" }, actions);
         Assert.All(actions, a => Assert.NotNull(typeof(Connect).GetMethod(a, new[] { typeof(object) })));
         Run.Ui(() => WordHost.Program.Call(addin, "Rb_Kirill", (object)null));
@@ -121,9 +125,7 @@ public class NoEngineTests
         Assert.StartsWith("Imlo: Imlo dvigateliga ulanib boʻlmadi", Run.Ui(() => addin.Rb_Tuzatish(null)).Single());
         Assert.StartsWith("Imlo: Oʻgirib boʻlmadi", Run.Ui(() => addin.Rb_Kirill(null)).Single());
         Assert.Equal("Kitbo yaxshi.", doc.Text);
-        var none = new Connect();
-        Array custom = new object[0];
-        none.OnConnection(new Word(), ext_ConnectMode.ext_cm_Startup, null, ref custom);
+        var none = AddinTests.Connected(new Word());
         Assert.Equal("Imlo: Hujjat ochilmagan.", Run.Ui(() => none.Rb_Gap(null)).Single());
     }
 }
