@@ -75,8 +75,12 @@ public class AddinTests : IClassFixture<Engine>
     public void SynonymsReplaceTheSelectedWord()
     {
         var doc = Open("Bu katta uy.", 3, 8, out var addin);
-        var seen = Run.Ui(() => addin.Rb_Sinonim(null), (f, text) => { f.Controls.OfType<TextBox>().Single().Text = "ulkan"; f.DialogResult = DialogResult.OK; });
+        Action<Form, string> pick = (f, text) => { f.Controls.OfType<TextBox>().Single().Text = "ulkan"; f.DialogResult = DialogResult.OK; };
+        var seen = Run.Ui(() => addin.Rb_Sinonim(null), pick);
         Assert.Contains("ulkan, yirik, buyuk\n\nZid maʼnolilar:\nkichik, mayda", seen.Single());
+        Assert.Equal("Bu ulkan uy.", doc.Text);
+        doc.Text = "Bu katta uy."; doc.Selection = new Selection(doc, 3, 9);   // a double-click takes the word with its trailing space
+        Run.Ui(() => addin.Rb_Sinonim(null), pick);
         Assert.Equal("Bu ulkan uy.", doc.Text);
         doc.Selection = new Selection(doc, 0, 8);
         Assert.Equal("Imlo: Bitta soʻzni belgilang.", Run.Ui(() => addin.Rb_Sinonim(null)).Single());
