@@ -483,7 +483,7 @@ namespace ImloWordAddin
             string msg = "Maʼnodoshlar:\n" + string.Join(", ", syns.ToArray());
             if (ants.Count > 0) msg += "\n\nZid maʼnolilar:\n" + string.Join(", ", ants.ToArray());
             string pick = Prompt(msg + "\n\nAlmashtirish uchun soʻzni yozing (yoki boʻsh qoldiring):", "Imlo — maʼnodosh");
-            if (pick != null && pick.Trim().Length > 0) { dynamic sel = app.Selection; string t = sel.Text; sel.Text = t.Substring(0, t.Length - t.TrimStart().Length) + pick.Trim() + t.Substring(t.TrimEnd().Length); }
+            if (pick != null && pick.Trim().Length > 0) { dynamic sel = app.Selection; sel.Text = ((string)sel.Text).Replace(w, pick.Trim()); }
         }
 
         static string Prompt(string text, string title)
