@@ -131,7 +131,7 @@ namespace ImloWordAddin
         string Post(string action, string jsonBody)
         {
             byte[] data = Encoding.UTF8.GetBytes(jsonBody);
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288); }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
             foreach (var baseUrl in SERVERS.Split('|'))
             {
