@@ -332,7 +332,7 @@ namespace ImloWordAddin
                 foreach (var role in ROLES)
                 {
                     var parts = new List<string>();
-                    foreach (var w in wordsIn) if (Str((Dictionary<string, object>)w, "role").Replace("ʻ","'") == role) parts.Add(Str((Dictionary<string, object>)w, "text"));
+                    foreach (var w in wordsIn) if (Str(w, "role").Replace("ʻ","'") == role) parts.Add(Str(w, "text"));
                     if (parts.Count > 0) sb.Append("   ").Append(role.Replace("'","ʻ")).Append(": ").Append(string.Join(", ", parts.ToArray())).Append("\n");
                 }
                 var cls = gap.ContainsKey("clauses") ? gap["clauses"] as System.Collections.ArrayList : null;
@@ -349,9 +349,8 @@ namespace ImloWordAddin
                         sb.Append("\n");
                     }
                 var phrases = new List<string>();
-                foreach (var wq in wordsIn)
+                foreach (var w in wordsIn)
                 {
-                    var w = wq;
                     string dprel = Str(w, "deprel"); int head;
                     if (!int.TryParse(Str(w, "head"), out head) || head < 0 || head >= wordsIn.Count) continue;
                     if (dprel == "moslashuv" || dprel == "boshqaruv" || dprel == "bitishuv" || dprel == "ega")
@@ -449,11 +448,10 @@ namespace ImloWordAddin
                 if (res == null) { System.Windows.Forms.MessageBox.Show("Oʻgirib boʻlmadi (server javobi yoʻq).", "Imlo"); return; }
                 outs.AddRange(ExtractJson(res, "text").Replace("\r\n", "\n").Split('\n'));
             }
-            var toutsArr = outs.ToArray();
-            if (toutsArr.Length != words.Count) { System.Windows.Forms.MessageBox.Show("Oʻgirishda nomuvofiqlik.", "Imlo"); return; }
+            if (outs.Count != words.Count) { System.Windows.Forms.MessageBox.Show("Oʻgirishda nomuvofiqlik.", "Imlo"); return; }
             int fixed2 = 0;
             for (int i = 0; i < words.Count; i++)
-                if (toutsArr[i] != words[i] && toutsArr[i].Trim().Length > 0 && Replace(words[i], toutsArr[i])) fixed2++;
+                if (outs[i] != words[i] && outs[i].Trim().Length > 0 && Replace(words[i], outs[i])) fixed2++;
             System.Windows.Forms.MessageBox.Show(fixed2 + " ta soʻz oʻgirildi.", "Imlo");
         }
 
