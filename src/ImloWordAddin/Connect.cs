@@ -88,8 +88,8 @@ namespace ImloWordAddin
 
             string res = Post("analyze", "{\"text\":\"" + J(w) + "\",\"python\":false}");
             if (res == null) { System.Windows.Forms.MessageBox.Show("Imlo dvigateliga ulanib boʻlmadi.", "Imlo"); return; }
-            var ja = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            var root = ja.Deserialize<Dictionary<string, object>>(res);
+            var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            var root = json.Deserialize<Dictionary<string, object>>(res);
             System.Collections.ArrayList ws = null;
             if (root != null && root.TryGetValue("words", out var o) && o is System.Collections.ArrayList) ws = (System.Collections.ArrayList)o;
             if (ws == null || ws.Count == 0) { System.Windows.Forms.MessageBox.Show("Tahlil topilmadi.", "Imlo"); return; }
@@ -191,13 +191,13 @@ namespace ImloWordAddin
         List<Fix> CheckRange(string text, int baseStart)
         {
             var fixes = new List<Fix>();
-            var ja = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             int offset = baseStart;
             foreach (var ch in Chunks(text))
             {
                 string res = Post("check", "{\"text\":\"" + J(ch) + "\",\"options\":{}}");
                 if (res == null) return null;
-                var root = ja.Deserialize<Dictionary<string, object>>(res);
+                var root = json.Deserialize<Dictionary<string, object>>(res);
                 if (root != null && root.TryGetValue("issues", out var o) && o is System.Collections.ArrayList)
                 {
                     foreach (var x in (System.Collections.ArrayList)o)
@@ -235,11 +235,11 @@ namespace ImloWordAddin
             }
             int lo = Math.Max(0, st - 80), hi = Math.Min(total, st + f.Text.Length + 80);
             string seg = (string)doc.Range(lo, hi).Text ?? "";
-            int best = -1, i2 = seg.IndexOf(f.Text, StringComparison.Ordinal);
-            while (i2 >= 0)
+            int best = -1, at = seg.IndexOf(f.Text, StringComparison.Ordinal);
+            while (at >= 0)
             {
-                if (best < 0 || Math.Abs(lo + i2 - st) < Math.Abs(lo + best - st)) best = i2;
-                i2 = seg.IndexOf(f.Text, i2 + 1, StringComparison.Ordinal);
+                if (best < 0 || Math.Abs(lo + at - st) < Math.Abs(lo + best - st)) best = at;
+                at = seg.IndexOf(f.Text, at + 1, StringComparison.Ordinal);
             }
             if (best < 0) return null;
             dynamic r2 = doc.Range(lo + best, lo + best + f.Text.Length);
@@ -284,8 +284,8 @@ namespace ImloWordAddin
             foreach (var f in ask)
             {
                 bool spell = Str(f.It, "cat") == "spelling";
-                if (spell && chosen.TryGetValue(f.Text, out string auto2))
-                { if (Apply(f, auto2)) corrected++; continue; }
+                if (spell && chosen.TryGetValue(f.Text, out string prev))
+                { if (Apply(f, prev)) corrected++; continue; }
                 dynamic rng = Locate(f);
                 if (rng == null) continue;                   // matn o‘zgargan — o‘tkazib yuboriladi
                 // xato so‘zni ekranda belgilaymiz
@@ -310,8 +310,8 @@ namespace ImloWordAddin
 
             string res = Post("analyze", "{\"text\":\"" + J(s) + "\",\"python\":false}");
             if (res == null) { System.Windows.Forms.MessageBox.Show("Imlo dvigateliga ulanib boʻlmadi.", "Imlo"); return; }
-            var ja = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            var root = ja.Deserialize<Dictionary<string, object>>(res);
+            var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            var root = json.Deserialize<Dictionary<string, object>>(res);
             var syntax = (root != null && root.ContainsKey("syntax")) ? root["syntax"] as Dictionary<string, object> : null;
             var gaps = (syntax != null && syntax.ContainsKey("sentences")) ? syntax["sentences"] as System.Collections.ArrayList : null;
             if (gaps == null || gaps.Count == 0) { System.Windows.Forms.MessageBox.Show("Tahlil topilmadi.", "Imlo"); return; }
@@ -335,26 +335,26 @@ namespace ImloWordAddin
                     foreach (var w in wordsIn) if (Str(w, "role").Replace("ʻ","'") == role) parts.Add(Str(w, "text"));
                     if (parts.Count > 0) sb.Append("   ").Append(role.Replace("'","ʻ")).Append(": ").Append(string.Join(", ", parts.ToArray())).Append("\n");
                 }
-                var cls = gap.ContainsKey("clauses") ? gap["clauses"] as System.Collections.ArrayList : null;
-                if (cls != null && cls.Count > 1)
-                    foreach (var ccm in cls) { var cc = ccm as Dictionary<string, object>; if (cc != null) sb.Append("   ").Append(Str(cc, "index")).Append(". ").Append(Str(cc, "text")).Append(" — ").Append(Str(cc, "role")).Append("\n"); }
-                var lks = gap.ContainsKey("links") ? gap["links"] as System.Collections.ArrayList : null;
-                if (lks != null)
-                    foreach (var lkm in lks)
+                var clauses = gap.ContainsKey("clauses") ? gap["clauses"] as System.Collections.ArrayList : null;
+                if (clauses != null && clauses.Count > 1)
+                    foreach (var x in clauses) { var clause = x as Dictionary<string, object>; if (clause != null) sb.Append("   ").Append(Str(clause, "index")).Append(". ").Append(Str(clause, "text")).Append(" — ").Append(Str(clause, "role")).Append("\n"); }
+                var links = gap.ContainsKey("links") ? gap["links"] as System.Collections.ArrayList : null;
+                if (links != null)
+                    foreach (var x in links)
                     {
-                        var k = lkm as Dictionary<string, object>; if (k == null) continue;
-                        sb.Append("   ").Append(Str(k, "from")).Append("-qism → ").Append(Str(k, "to")).Append("-qism: ").Append(Str(k, "type"));
-                        if (Str(k, "marker").Length > 0) sb.Append(" («").Append(Str(k, "marker")).Append("»)");
-                        if (Str(k, "meaning").Length > 0) sb.Append(", ").Append(Str(k, "meaning"));
+                        var link = x as Dictionary<string, object>; if (link == null) continue;
+                        sb.Append("   ").Append(Str(link, "from")).Append("-qism → ").Append(Str(link, "to")).Append("-qism: ").Append(Str(link, "type"));
+                        if (Str(link, "marker").Length > 0) sb.Append(" («").Append(Str(link, "marker")).Append("»)");
+                        if (Str(link, "meaning").Length > 0) sb.Append(", ").Append(Str(link, "meaning"));
                         sb.Append("\n");
                     }
                 var phrases = new List<string>();
                 foreach (var w in wordsIn)
                 {
-                    string dprel = Str(w, "deprel"); int head;
+                    string deprel = Str(w, "deprel"); int head;
                     if (!int.TryParse(Str(w, "head"), out head) || head < 0 || head >= wordsIn.Count) continue;
-                    if (dprel == "moslashuv" || dprel == "boshqaruv" || dprel == "bitishuv" || dprel == "ega")
-                        phrases.Add(Str(w, "text") + " → " + Str(wordsIn[head], "text") + " (" + (dprel == "ega" ? "ega–kesim" : dprel) + ")");
+                    if (deprel == "moslashuv" || deprel == "boshqaruv" || deprel == "bitishuv" || deprel == "ega")
+                        phrases.Add(Str(w, "text") + " → " + Str(wordsIn[head], "text") + " (" + (deprel == "ega" ? "ega–kesim" : deprel) + ")");
                 }
                 if (phrases.Count > 0) sb.Append("Soʻz birikmalari:\n   ").Append(string.Join("\n   ", phrases.ToArray())).Append("\n");
                 sb.Append("\n");
@@ -372,9 +372,9 @@ namespace ImloWordAddin
 
             _edits.Clear();
             fixes.Sort((a, b) => b.Start.CompareTo(a.Start));
-            int fixed2 = 0;
-            foreach (var f in fixes) { if (Apply(f, Reps(f.It)[0])) fixed2++; }
-            System.Windows.Forms.MessageBox.Show(fixed2 + " ta tuzatish kiritildi.", "Imlo");
+            int applied = 0;
+            foreach (var f in fixes) { if (Apply(f, Reps(f.It)[0])) applied++; }
+            System.Windows.Forms.MessageBox.Show(applied + " ta tuzatish kiritildi.", "Imlo");
         }
 
         static string Str(Dictionary<string, object> d, string k) { object o; return d.TryGetValue(k, out o) && o != null ? o.ToString() : ""; }
@@ -449,10 +449,10 @@ namespace ImloWordAddin
                 outs.AddRange(ExtractJson(res, "text").Replace("\r\n", "\n").Split('\n'));
             }
             if (outs.Count != words.Count) { System.Windows.Forms.MessageBox.Show("Oʻgirishda nomuvofiqlik.", "Imlo"); return; }
-            int fixed2 = 0;
+            int converted = 0;
             for (int i = 0; i < words.Count; i++)
-                if (outs[i] != words[i] && outs[i].Trim().Length > 0 && Replace(words[i], outs[i])) fixed2++;
-            System.Windows.Forms.MessageBox.Show(fixed2 + " ta soʻz oʻgirildi.", "Imlo");
+                if (outs[i] != words[i] && outs[i].Trim().Length > 0 && Replace(words[i], outs[i])) converted++;
+            System.Windows.Forms.MessageBox.Show(converted + " ta soʻz oʻgirildi.", "Imlo");
         }
 
         static string ExtractJson(string s, string key)
